@@ -117,7 +117,7 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
         var id = GetEntityId(entity);
         
         return id is not null
-            ? _context.Set<TEntity>().FirstOrDefaultAsync(x => x.Id!.Equals(id), token)
+            ? _context.Set<TEntity>().AsTracking().FirstOrDefaultAsync(x => x.Id!.Equals(id), token)
             : Task.FromResult<TEntity?>(default);
     }
 
@@ -159,6 +159,7 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
             }, cancellationToken: token)
             .ConfigureAwait(false);
 
+        currentEntity = await FindBaseEntityAsync(currentEntity, token) ?? currentEntity;
         currentEntity.UpdateFrom(newEntity);
         await _context.SaveChangesAsync(token).ConfigureAwait(false);
         
@@ -192,6 +193,7 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
                     .CreationPolicy(Audit.Core.EventCreationPolicy.InsertOnEnd);
             }, cancellationToken: token);
         
+        currentEntity = await FindBaseEntityAsync(currentEntity, token) ?? currentEntity;
         if (currentEntity is IEntityState state)
         {
             state.EntityState = EntityState.IsDeleted;

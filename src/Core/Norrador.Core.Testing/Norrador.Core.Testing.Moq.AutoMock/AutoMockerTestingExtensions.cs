@@ -16,6 +16,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Time.Testing;
 
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
+
+using Moq;
 using Moq.AutoMock;
 
 using Nest;
@@ -55,7 +58,8 @@ public static class AutoMockerTestingExtensions
 		var logger = new TestLogger(outputHelper);
 		mocker.Use <ILogger>(logger);
 		mocker.Use <ITestOutputHelper>(outputHelper);
-		mocker.Resolvers.Add(new AutoMockerLoggerResolver());
+		mocker.GetMock <ILoggerFactory>().Setup(factory => factory.CreateLogger(It.IsAny <string>())).Returns(logger);
+		mocker.Resolvers.Insert(mocker.Resolvers.Count - 1, new AutoMockerLoggerResolver());
 
 		return mocker;
 	}
@@ -90,7 +94,7 @@ public static class AutoMockerTestingExtensions
 	public static AutoMocker SetupDataProvider <TDbContext, TIdType>(this AutoMocker mocker, Action <IDataProvider <TIdType>>? dataInitialization = null)
 		where TDbContext : DbContext
 	{
-		if ( mocker.Get <IUserInfoService>() == null )
+		if ( new StrictMocker(mocker).GetService(typeof(IUserInfoService)) == null )
 		{
 			mocker.SetupUserInfo();
 		}

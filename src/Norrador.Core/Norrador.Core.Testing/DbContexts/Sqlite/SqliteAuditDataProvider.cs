@@ -22,7 +22,7 @@ namespace Norrador.Core.Testing
         public string TableName { get; set; } = "event";
         public string LastUpdatedDateColumnName { get; set; }
         public string DataColumnName { get; set; } = "data";
-        public string DataType { get; set; } = "JSON";
+        public string DataType { get; set; } = "TEXT";
         public string Schema { get; set; }
         public string IdColumnName { get; set; } = "id";
         public List<CustomColumn> CustomColumns { get; set; } = new();
@@ -252,7 +252,7 @@ namespace Norrador.Core.Testing
             var list = new List<string>();
             if (IdColumnName != null)
             {
-                list.Add($@"""{Guid.NewGuid()}""");
+                list.Add($"'{Guid.NewGuid()}'");
             }
 
             if (DataColumnName != null)

@@ -1,0 +1,6 @@
+namespace Norrador.Core.AutoHistory;
+
+public interface IUpdateAuditSecure
+{
+    Guid UpdateUserId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Norrador.Core.DataModels.BaseModels;
+
+public interface IEntityId<TId>
+{
+    TId Id { get; set; }
+}

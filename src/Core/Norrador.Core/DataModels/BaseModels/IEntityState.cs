@@ -1,0 +1,6 @@
+namespace Norrador.Core.DataModels.BaseModels;
+
+public interface IEntityState
+{
+    EntityState EntityState { get; set; }
+}

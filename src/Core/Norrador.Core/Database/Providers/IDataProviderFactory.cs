@@ -1,0 +1,6 @@
+namespace Norrador.Core.Database.Providers;
+
+public interface IDataProviderFactory
+{
+    IDataProvider<TId> Create<TId>();
+}

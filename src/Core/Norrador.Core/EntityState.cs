@@ -1,0 +1,7 @@
+namespace Norrador.Core;
+
+public enum EntityState
+{
+    Active,
+    IsDeleted,
+}

@@ -1,0 +1,6 @@
+namespace Norrador.Core.IdentityModel;
+
+public interface IUserInfoService
+{
+    Guid UserId { get; }
+}

@@ -1,0 +1,8 @@
+using MongoDB.Driver;
+
+namespace Norrador.Core.MongoDB;
+
+public interface INoSql
+{
+    IMongoCollection<T> GetCollection<T>();
+}

@@ -1,0 +1,8 @@
+namespace Norrador.Core.PredicateBuilder;
+
+public interface INorradorPredicateBuilderFactory
+{
+    INorradorPredicateBuilder<TEntity> Create<TEntity>();
+
+    INorradorPredicateBuilder<TEntity> Create<TEntity>(TEntity type);
+}

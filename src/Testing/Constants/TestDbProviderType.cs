@@ -1,0 +1,7 @@
+namespace Norrador.Core.Testing.Constants;
+
+public enum TestDbProviderType
+{
+    SqliteMemory,
+    MicrosoftInMemory,
+}
