@@ -22,7 +22,7 @@ public sealed class AuditScope : IAsyncDisposable
         }
     }
 
-    public AuditEvent Event => _configurator.Event;
+    private AuditEvent Event => _configurator.Event;
 
     public static Task<AuditScope> CreateAsync(Action<AuditScopeConfigurator> configure, CancellationToken cancellationToken = default)
     {

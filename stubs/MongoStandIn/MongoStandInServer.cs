@@ -67,7 +67,7 @@ public sealed class MongoStandInServer : IDisposable
                     await stream.WriteAsync(opCode == OpQuery ? AnswerQuery(body, requestId) : AnswerMessage(body, requestId));
                 }
             }
-            catch (Exception exception) when (exception is IOException or EndOfStreamException)
+            catch (IOException)
             {
             }
         }
