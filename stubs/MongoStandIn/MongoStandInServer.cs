@@ -142,17 +142,9 @@ public sealed class MongoStandInServer : IDisposable
 
         lock (_databases)
         {
-            if (!_databases.TryGetValue(database, out var collections))
-            {
-                collections = _databases[database] = new Dictionary<string, List<BsonDocument>>();
-            }
-
+            var collections = _databases.GetValueOrDefault(database) ?? new Dictionary<string, List<BsonDocument>>();
             var collectionName = command[0].IsString ? command[0].AsString : "";
-
-            if (!collections.TryGetValue(collectionName, out var collection))
-            {
-                collection = new List<BsonDocument>();
-            }
+            var collection = collections.GetValueOrDefault(collectionName) ?? new List<BsonDocument>();
 
             switch (name.ToLowerInvariant())
             {
@@ -177,6 +169,7 @@ public sealed class MongoStandInServer : IDisposable
                     var documents = command["documents"].AsBsonArray.Select(document => document.AsBsonDocument).ToList();
                     collection.AddRange(documents);
                     collections[collectionName] = collection;
+                    _databases[database] = collections;
 
                     return new BsonDocument { { "ok", 1 }, { "n", documents.Count } };
                 case "find":
