@@ -30,13 +30,26 @@ public class AuditHistoryTests
     {
         var product = new Product { Id = Guid.NewGuid(), Name = "Tea" };
 
-        await Service<Product>().InsertAsync(product, Guid.NewGuid(), CancellationToken.None);
+        var inserted = await Service<Product>().InsertAsync(product, Guid.NewGuid(), CancellationToken.None);
 
         Assert.Equal("Tea", Context.Products.Single().Name);
+        Assert.Equal(Microsoft.EntityFrameworkCore.EntityState.Unchanged, Context.Entry(inserted).State);
         var auditEvent = Assert.Single(Events());
         Assert.Equal("Create", auditEvent.EventType);
         Assert.Equal(nameof(Product), auditEvent.Target!.Type);
         Assert.Equal("Tea", (string?)auditEvent.Target.New!["Name"]);
+    }
+
+    [Fact]
+    public async Task SqliteAuditDataProvider_ReturnsIdThatAddressesTheEvent()
+    {
+        var provider = ((TestingAuditDataProviderService<TestDbContext, Product, Guid>)Service<Product>()).GetDataProvider();
+
+        var id = await provider.InsertEventAsync(new AuditEvent { EventType = "Create" });
+        provider.ReplaceEvent(id, new AuditEvent { EventType = "Update" });
+
+        Assert.Equal("Update", (await provider.GetEventAsync<AuditEvent>(id)).EventType);
+        Assert.Equal("Create", provider.GetEvent<AuditEvent>(provider.InsertEvent(new AuditEvent { EventType = "Create" })).EventType);
     }
 
     [Fact]

@@ -128,6 +128,7 @@ public class AutoMockerSetupTests
 
         Assert.Same(context, factory.CreateDbContext());
         Assert.Contains(context.Products, product => product.Name == providerType.ToString());
+        Assert.Empty(new AutoMocker().SetupDbContextFactory<TestDbContext>(providerType).Get<IDbContextFactory<TestDbContext>>().CreateDbContext().Products);
         Assert.Throws<TestDbProviderTypeNotSupportedException>(() => new AutoMocker().SetupDbContextFactory<TestDbContext>((TestDbProviderType)99));
     }
 
@@ -192,13 +193,19 @@ public class AutoMockerSetupTests
     [Fact]
     public void TimeSetups_GiveConfiguredDateAndTime()
     {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
         var mocker = new AutoMocker();
         mocker.SetupNorradorTime();
         mocker.SetupNorradorUtcTimeService(new DateOnly(2024, 5, 6), new TimeOnly(7, 8));
         mocker.SetupTimeProvider(new DateOnly(2025, 1, 2), new TimeOnly(3, 4));
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
 
         Assert.Equal(new DateTime(2022, 1, 19), mocker.Get<INorradorTimeService>().Now);
         Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 0, DateTimeKind.Utc), mocker.Get<INorradorUtcTimeService>().CurrentDateTime);
         Assert.Equal(new DateTime(2025, 1, 2, 3, 4, 0), mocker.Get<TimeProvider>().GetLocalNow().DateTime);
+        Assert.Equal(new DateTimeOffset(2025, 1, 2, 3, 4, 0, TimeSpan.Zero), mocker.Get<TimeProvider>().GetUtcNow());
     }
 }

@@ -36,6 +36,8 @@ public class BogusTests
         public List<int> Items { get; set; } = new();
 
         public SimpleTypes Inner { get; set; } = new();
+
+        public Nested? Self { get; set; }
     }
 
     [Fact]
@@ -70,6 +72,7 @@ public class BogusTests
     public void DefaultValuesFinder_NamesDefaultProperties()
     {
         var instance = new Nested { Inner = new SimpleTypes { Number = 1, Text = "text" } };
+        instance.Self = instance;
 
         var found = new DefaultValuesFinder().FindProperties(instance, nameof(SimpleTypes.Key));
 

@@ -62,7 +62,7 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
         newEntity.UpdateFrom(entity);
         await _context.SaveChangesAsync(token).ConfigureAwait(false);
         
-        return newEntity;
+        return saved.Entity;
     }
 
     public async Task<TEntity> InsertAsync<TExtra>(

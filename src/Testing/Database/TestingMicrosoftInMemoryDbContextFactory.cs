@@ -41,7 +41,7 @@ public class TestingMicrosoftInMemoryDbContextFactory<TDbContext>
         }
         
         var options = new DbContextOptionsBuilder<TDbContext>()
-            .UseInMemoryDatabase("TestDb")
+            .UseInMemoryDatabase(Guid.NewGuid().ToString())
             .EnableDetailedErrors()
             .EnableSensitiveDataLogging() 
             .EnableServiceProviderCaching()

@@ -5,12 +5,18 @@ namespace Norrador.Core.Testing;
 public sealed class DefaultValuesFinder
 {
 	private readonly List <string> _defaultValueProperties = new();
+	private readonly HashSet <object> _visitedInstances = new(ReferenceEqualityComparer.Instance);
 
 	public IReadOnlyList <string> FindProperties <T>(T? instance, params string?[]? propertiesToExclude)
 	{
 		if ( instance == null )
 		{
 			return new[] { "Передаваемый объект равен null" };
+		}
+
+		if ( !_visitedInstances.Add(instance) )
+		{
+			return _defaultValueProperties;
 		}
 
 		var properties = instance.GetType()

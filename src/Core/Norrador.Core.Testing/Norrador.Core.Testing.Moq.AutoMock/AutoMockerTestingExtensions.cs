@@ -315,7 +315,7 @@ public static class AutoMockerTestingExtensions
 	
 	public static void SetupTimeProvider(this AutoMocker mocker, DateOnly date, TimeOnly? time = null)
 	{
-		var offset = new DateTimeOffset(date.ToDateTime(time ?? TimeOnly.MinValue));
+		var offset = new DateTimeOffset(date.ToDateTime(time ?? TimeOnly.MinValue, DateTimeKind.Utc));
 		mocker.Use <TimeProvider>(new FakeTimeProvider(offset));
 	}
 }

@@ -31,6 +31,7 @@ namespace Norrador.Core.Testing
         public SqliteAuditDataProvider(Action<ITestingAuditConfig> config, IDbContextFactory<TDbContext> contextFactory)
         {
             _context = contextFactory.CreateDbContext();
+            Connection = (SqliteConnection)_context.Database.GetDbConnection();
             var c = new TestingAuditConfig();
             if (config == null)
                 return;
@@ -45,60 +46,49 @@ namespace Norrador.Core.Testing
         
         public override object InsertEvent(AuditEvent auditEvent)
         {
-            using (var cnn = Connection)
-            {
-                var cmd = GetInsertCommand(cnn, auditEvent);
-                return cmd.ExecuteScalar();
-            }
+            var cmd = GetInsertCommand(Connection, auditEvent);
+            return cmd.ExecuteScalar();
         }
 
         public override async Task<object> InsertEventAsync(AuditEvent auditEvent, CancellationToken cancellationToken = default)
         {
-            return await _context.Database.ExecuteSqlRawAsync(GetInsertCommandText(auditEvent), GetParametersForInsert(auditEvent))
+            return await GetInsertCommand(Connection, auditEvent).ExecuteScalarAsync(cancellationToken)
                 .ConfigureAwait(false);
         }
 
         public override void ReplaceEvent(object eventId, AuditEvent auditEvent)
         {
-            using (var cnn = Connection)
-            {
-                var cmd = GetReplaceCommand(cnn, auditEvent, eventId);
-                cmd.ExecuteNonQuery();
-            }
+            var cmd = GetReplaceCommand(Connection, auditEvent, eventId);
+            cmd.ExecuteNonQuery();
         }
 
         public override async Task ReplaceEventAsync(object eventId, AuditEvent auditEvent, CancellationToken cancellationToken = default)
         {
-            await using var cnn = Connection;
-            var cmd = GetReplaceCommand(cnn, auditEvent, eventId);
+            var cmd = GetReplaceCommand(Connection, auditEvent, eventId);
             await cmd.ExecuteNonQueryAsync(cancellationToken);
         }
 
         public override T GetEvent<T>(object eventId)
         {
-            using (var cnn = Connection)
-            {
-                var cmd = GetSelectCommand(cnn, eventId);
+            var cmd = GetSelectCommand(Connection, eventId);
 
-                using (var reader = cmd.ExecuteReader())
+            using (var reader = cmd.ExecuteReader())
+            {
+                if (!reader.HasRows)
                 {
-                    if (!reader.HasRows)
-                    {
-                        return default;
-                    }
-                    
-                    reader.Read();
-                    var x = reader.GetString(0);
-                    var o =  AuditEvent.FromJson<T>(x);
-                    return o;
+                    return default;
                 }
+                
+                reader.Read();
+                var x = reader.GetString(0);
+                var o =  AuditEvent.FromJson<T>(x);
+                return o;
             }
         }
 
         public override async Task<T> GetEventAsync<T>(object eventId, CancellationToken cancellationToken = default)
         {
-            await using var cnn = Connection;
-            var cmd = GetSelectCommand(cnn, eventId);
+            var cmd = GetSelectCommand(Connection, eventId);
             
             var reader = await cmd.ExecuteReaderAsync(cancellationToken);
 
@@ -131,7 +121,7 @@ namespace Norrador.Core.Testing
         [UsedImplicitly]
         public IEnumerable<T> EnumerateEvents<T>(string whereExpression) where T: AuditEvent
         {
-            using var cnn = Connection;
+            var cnn = Connection;
             
             cnn.Open();
             var cmd = cnn.CreateCommand();
@@ -140,7 +130,7 @@ namespace Norrador.Core.Testing
             string whereTextExpression = !whereExpression.IsNullOrWhiteSpace() ? "WHERE " + whereExpression : "";
             cmd.CommandText = $@"SELECT ""{DataColumnName}"" FROM {schemaExpression}""{TableName}"" {whereTextExpression}";
                 
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
                 var eventData = reader.GetFieldValue<string>(0);
@@ -159,7 +149,7 @@ namespace Norrador.Core.Testing
 
         private string GetInsertCommandText(AuditEvent auditEvent)
         {
-            return $@"insert into {GetFullTableName(auditEvent)} ({GetColumnsForInsert(auditEvent)}) values ({GetValuesForInsert(auditEvent)})";
+            return $@"insert into {GetFullTableName(auditEvent)} ({GetColumnsForInsert(auditEvent)}) values ({GetValuesForInsert(auditEvent)}) RETURNING ""{IdColumnName}""";
         }
         
         private string GetFullTableName(AuditEvent auditEvent)
