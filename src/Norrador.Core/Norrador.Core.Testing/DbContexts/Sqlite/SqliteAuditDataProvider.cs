@@ -32,16 +32,16 @@ namespace Norrador.Core.Testing
         {
             _context = contextFactory.CreateDbContext();
             Connection = (SqliteConnection)_context.Database.GetDbConnection();
-            var c = new TestingAuditConfig();
+            var auditConfig = new TestingAuditConfig();
             if (config == null)
                 return;
             
-            config(c);
+            config(auditConfig);
 
             ConnectionString = "DataSource=:memory:";
-            TableName = c.TableName;
-            IdColumnName = c.IdColumnName;
-            DataColumnName = c.DataColumnName;
+            TableName = auditConfig.TableName;
+            IdColumnName = auditConfig.IdColumnName;
+            DataColumnName = auditConfig.DataColumnName;
         }
         
         public override object InsertEvent(AuditEvent auditEvent)
@@ -80,9 +80,7 @@ namespace Norrador.Core.Testing
                 }
                 
                 reader.Read();
-                var x = reader.GetString(0);
-                var o =  AuditEvent.FromJson<T>(x);
-                return o;
+                return AuditEvent.FromJson<T>(reader.GetString(0));
             }
         }
 
@@ -101,9 +99,7 @@ namespace Norrador.Core.Testing
 
                 await reader.ReadAsync(cancellationToken);
 
-                var x = reader.GetString(0);
-                var o = AuditEvent.FromJson<T>(x);
-                return o;
+                return AuditEvent.FromJson<T>(reader.GetString(0));
             }
             finally
             {
@@ -121,10 +117,8 @@ namespace Norrador.Core.Testing
         [UsedImplicitly]
         public IEnumerable<T> EnumerateEvents<T>(string whereExpression) where T: AuditEvent
         {
-            var cnn = Connection;
-            
-            cnn.Open();
-            var cmd = cnn.CreateCommand();
+            Connection.Open();
+            var cmd = Connection.CreateCommand();
             
             string schemaExpression = GetSchema();
             string whereTextExpression = !whereExpression.IsNullOrWhiteSpace() ? "WHERE " + whereExpression : "";
@@ -155,7 +149,7 @@ namespace Norrador.Core.Testing
         private string GetFullTableName(AuditEvent auditEvent)
         {
             string schemaName = GetSchema();
-            return string.Format(schemaName + $@"""{TableName}""");
+            return schemaName + $@"""{TableName}""";
         }
 
         private SqliteCommand GetReplaceCommand(SqliteConnection cnn, AuditEvent auditEvent, object eventId)
@@ -257,10 +251,6 @@ namespace Norrador.Core.Testing
                 {
                     list.Add($"@c{i}");
                 }
-            }
-            else
-            {
-                return string.Join(", ", list);
             }
 
             return string.Join(", ", list);
