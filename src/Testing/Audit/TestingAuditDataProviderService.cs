@@ -71,9 +71,9 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
         CancellationToken token,
         string? externalIdNameField = null) where TExtra : IAuditExternalBase
     {
-        var exEntity = await FindBaseEntityAsync(entity, token);
+        var existingEntity = await FindBaseEntityAsync(entity, token);
         
-        if (exEntity is not null)
+        if (existingEntity is not null)
             return await UpdateAsync(entity, userId, token);
         
         var saved = await _context.Set<TEntity>().AddAsync(entity, token);
@@ -107,9 +107,7 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
 
         var idIface = typeof(IEntityId<>).MakeGenericType(idType);
         
-        var id = (TId)idIface.GetProperty(nameof(IEntityId<TId>.Id))?.GetValue(entity)!;
-
-        return id ?? (TId)idIface.GetProperty(nameof(IEntityId<TId>.Id))?.GetValue(entity)!;
+        return (TId)idIface.GetProperty(nameof(IEntityId<TId>.Id))?.GetValue(entity)!;
     }
 
     private Task<TEntity?> FindBaseEntityAsync(TEntity entity, CancellationToken token)
@@ -203,7 +201,7 @@ public class TestingAuditDataProviderService<TDbContext, TEntity, TId>
             _context.Set<TEntity>().Remove(currentEntity);
         }
         
-        await _context.SaveChangesAsync(token).ConfigureAwait(false);;
+        await _context.SaveChangesAsync(token).ConfigureAwait(false);
     }
     
     public void Dispose()
