@@ -12,9 +12,9 @@ public class BackingFieldBinder : IBinder
 
 		GetClassHierarchy(type).ForEach(element =>
 		                                {
-			                                GetBackingFields(element).ForEach(memberInfoDictionary =>
+			                                GetBackingFields(element).ForEach(backingField =>
 			                                                                  {
-				                                                                  availableFieldsForFaker.TryAdd(memberInfoDictionary.Key, memberInfoDictionary.Value);
+				                                                                  availableFieldsForFaker.TryAdd(backingField.Key, backingField.Value);
 			                                                                  });
 		                                });
 
@@ -43,8 +43,7 @@ public class BackingFieldBinder : IBinder
 
 			if ( field.Name.EndsWith("__BackingField") )
 			{
-				var tmp             = field.Name;
-				var destinationName = tmp.Substring(1, tmp.Length - 1);
+				var destinationName = field.Name.Substring(1, field.Name.Length - 1);
 				destinationProperty = destinationName.Replace(">k__BackingField", "");
 			}
 			else
