@@ -195,7 +195,7 @@ public static class AutoMockerTestingExtensions
 	{
 		var indexName = typeof(T).Name.Underscore();
 
-		var autoConfig = new
+		var searchResponse = new
 		{
 			took      = 1,
 			timed_out = false,
@@ -225,7 +225,7 @@ public static class AutoMockerTestingExtensions
 			}
 		};
 
-		var bytes          = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(autoConfig, Formatting.None, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() }));
+		var bytes          = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(searchResponse, Formatting.None, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() }));
 		var inMemoryClient = new InMemoryConnection(bytes);
 
 		var settings = new ConnectionSettings(inMemoryClient).DefaultIndex(indexName)
